@@ -19,7 +19,7 @@ namespace Sada
         public Decoder Source() { return new Decoder(Path); }
     }
 
-    // Reads one file a chunk at a time. Both readers throw FileNotFoundException for a missing file.
+    // Reads one file a chunk at a time.
     internal class Decoder : IDisposable
     {
         private const int Frames = 4096; // per chunk
@@ -31,6 +31,8 @@ namespace Sada
 
         public Decoder(string path)
         {
+            // Also when its folder has gone, which the readers would report otherwise.
+            if (!System.IO.File.Exists(path)) throw new System.IO.FileNotFoundException(null, path);
             if (path.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
             {
                 mp3 = new MpegFile(path);

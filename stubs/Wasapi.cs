@@ -96,7 +96,8 @@ namespace Sada.Stubs
         public void Start()
         {
             clock.Start();
-            period = new Timer(_ => { if (ready != null) ready.Set(); }, null, 0, 10);
+            // Signals each 10 ms period until the endpoint has closed its event.
+            period = new Timer(_ => { try { ready.Set(); } catch (IOException) { period.Dispose(); } }, null, 10, 10);
         }
 
         public void Stop()

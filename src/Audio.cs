@@ -55,8 +55,7 @@ namespace Sada
 
         public void Start()
         {
-            var thread = new Thread(new ThreadStart(Play)) { IsBackground = true, Name = "Sada.Play" };
-            thread.Start();
+            new Thread(Play) { IsBackground = true, Name = "Sada.Play" }.Start();
         }
 
         public void Seek(long ms) { System.Threading.Interlocked.Exchange(ref Requested, Math.Max(0, ms)); }
@@ -231,7 +230,7 @@ namespace Sada
 
         public void Start()
         {
-            new Thread(new ThreadStart(Pump)) { IsBackground = true, Name = "Sada.Mic" }.Start();
+            new Thread(Pump) { IsBackground = true, Name = "Sada.Mic" }.Start();
         }
 
         private void Pump()

@@ -58,7 +58,7 @@ namespace Sada
             new Thread(Play) { IsBackground = true, Name = "Sada.Play" }.Start();
         }
 
-        public void Seek(long ms) { System.Threading.Interlocked.Exchange(ref Requested, Math.Max(0, ms)); }
+        public void Seek(long ms) { Interlocked.Exchange(ref Requested, Math.Max(0, ms)); }
         public void Cancel() { Cancelled = true; }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Sada
                             var stall = System.Diagnostics.Stopwatch.StartNew();
                             while (!Cancelled)
                             {
-                                long seek = System.Threading.Interlocked.Exchange(ref Requested, -1);
+                                long seek = Interlocked.Exchange(ref Requested, -1);
                                 if (seek >= 0)
                                 {
                                     // Both endpoints are stopped before the reset, and go is
@@ -148,7 +148,7 @@ namespace Sada
                                 // died (unplugged headset, lost default device) and entering the event
                                 // wait below would hang this thread forever — with Cancelled still false,
                                 // the Playback would never be removed and its Endpoints would leak.
-                                if (stall.ElapsedMilliseconds > 3500) throw new System.TimeoutException();
+                                if (stall.ElapsedMilliseconds > 3500) throw new TimeoutException();
 
                                 // Write only as much as both endpoints have room for, so neither runs
                                 // ahead of the other.
@@ -253,7 +253,7 @@ namespace Sada
                     {
                         // quiet is restarted only after a write, so this also fires when the
                         // output has had no space for three seconds.
-                        if (quiet.ElapsedMilliseconds > 3000) throw new System.TimeoutException();
+                        if (quiet.ElapsedMilliseconds > 3000) throw new TimeoutException();
                         input.Ready.WaitOne(50);
                         int frames;
                         // Gives the frame count of the next captured packet; zero ends the inner
